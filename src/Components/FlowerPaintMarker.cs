@@ -694,7 +694,9 @@ namespace FlowerPainter.Components
             if (extra != null)
             {
                 // Extra batches and fallback objects live under one root, so destroying it removes
-                // all of them at once.
+                // all of them at once. It is detached first: Destroy takes effect at the end of the
+                // frame, and a rebuild in this frame must not find it by name and fill it.
+                extra.SetParent(null);
                 UnityEngine.Object.Destroy(extra.gameObject);
                 _extraVisualRoot = null;
             }
