@@ -33,7 +33,6 @@ namespace UnityEngine
         public override bool Equals(object other) => base.Equals(other);
         public override int GetHashCode() => base.GetHashCode();
 
-        public static GameObject Instantiate(GameObject original) => Instantiate(original, null, false);
         public static GameObject Instantiate(GameObject original, Transform parent) => Instantiate(original, parent, false);
 
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
