@@ -89,7 +89,7 @@ namespace CalriVia.Example
             GameObject piece = Child(pieceName, assets);
             piece.AddComponent<Piece>().m_name = displayName;
             GameObject ghost = Child("_GhostOnly", piece.transform);
-            ghost.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "disc", bounds = new Bounds(Vector3.zero, new Vector3(1f, 0.1f, 1f)) };
+            ghost.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "disc" };
             ghost.AddComponent<MeshRenderer>();
             table = Child(name + "_PieceTable", assets).AddComponent<PieceTable>();
             table.m_pieces.Add(piece);
@@ -101,7 +101,7 @@ namespace CalriVia.Example
         private static GameObject Clutter(string name, Transform assets, bool instanced)
         {
             GameObject prefab = Child(name, assets);
-            var mesh = new Mesh { name = name, bounds = new Bounds(new Vector3(0f, 0.3f, 0f), new Vector3(0.4f, 0.6f, 0.4f)) };
+            var mesh = new Mesh { name = name };
             if (instanced)
             {
                 InstanceRenderer renderer = prefab.AddComponent<InstanceRenderer>();

@@ -88,7 +88,6 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        public Bounds bounds;
     }
 
     public sealed class Camera : Behaviour
@@ -124,7 +123,8 @@ namespace UnityEngine
         public Material sharedMaterial;
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        /// <summary>Nothing is drawn, so the bounds are the point where the renderer stands.</summary>
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public sealed class MeshFilter : Component
@@ -134,16 +134,6 @@ namespace UnityEngine
 
     public sealed class MeshRenderer : Renderer
     {
-        public override Bounds bounds
-        {
-            get
-            {
-                MeshFilter filter = GetComponent<MeshFilter>();
-                if (filter == null || filter.sharedMesh == null) return base.bounds;
-                Bounds local = filter.sharedMesh.bounds;
-                return new Bounds(transform.position + Vector3.Scale(transform.lossyScale, local.center), Vector3.Scale(transform.lossyScale, local.size));
-            }
-        }
     }
 
     public sealed class LineRenderer : Renderer
