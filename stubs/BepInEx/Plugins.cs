@@ -100,10 +100,7 @@ namespace BepInEx.Configuration
         {
             T value = defaultValue;
             if (m_values.TryGetValue((section, key), out string text))
-            {
-                try { value = (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture); }
-                catch (FormatException) { Debug.LogWarning("Config " + key + ": '" + text + "' is not a " + typeof(T).Name + "; the default is used."); }
-            }
+                value = (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
             m_values[(section, key)] = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
             m_descriptions[(section, key)] = description;
             Save();
