@@ -66,18 +66,23 @@ namespace FlowerPainter.Utils
             {
                 previewRoot = CreatePreviewRoot();
                 // Parented under a hidden root so the finally block removes the copy and
-                // everything it spawned with a single DestroyImmediate.
+                // everything it spawned with a single DestroyImmediate. The root stays inactive
+                // until the copy's scripts are gone, so instantiating the copy starts none of them.
+                previewRoot.SetActive(false);
                 copy = UnityEngine.Object.Instantiate(sourcePrefab, previewRoot.transform);
                 copy.hideFlags = HideFlags.HideAndDontSave;
                 Behaviour[] behaviours = copy.GetComponentsInChildren<Behaviour>(true);
                 for (int i = 0; i < behaviours.Length; i++)
                 {
                     // Behaviours are disabled first so game scripts on the copy do not run while
-                    // it is activated for capture.
+                    // it is activated for capture; scripts are removed too, since activation would
+                    // still run Awake on a disabled script.
                     if (behaviours[i] != null) behaviours[i].enabled = false;
+                    if (behaviours[i] is MonoBehaviour) UnityEngine.Object.DestroyImmediate(behaviours[i]);
                 }
                 // Inactive children are activated, since inactive renderers would not be drawn.
                 SetPreviewHierarchyActive(copy.transform);
+                previewRoot.SetActive(true);
                 SetLayerRecursively(copy, PreviewLayer);
 
                 Renderer[] renderers = copy.GetComponentsInChildren<Renderer>(true);

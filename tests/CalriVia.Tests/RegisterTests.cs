@@ -55,6 +55,26 @@ namespace CalriVia.Tests
             Assert.Equal("Unnamed", ReflectionUtils.SafeName(""));
         }
 
+        private sealed class StartCounter : UnityEngine.MonoBehaviour
+        {
+            public static int Starts;
+            private void Awake() => Starts++;
+            private void OnEnable() => Starts++;
+        }
+
+        [Fact]
+        public void TheIconPreviewOfAKindRunsNoneOfItsPrefabsScripts()
+        {
+            StartGame();
+            var prefab = ClutterSystem.instance.m_clutter[0].m_prefab;
+            prefab.AddComponent<StartCounter>();
+            StartCounter.Starts = 0;
+            ClutterSystem.instance.m_clutter.Add(new ClutterSystem.Clutter { m_name = "Wild grass", m_prefab = prefab, m_amount = 5 });
+            Game.Frames(17);
+            Assert.Equal(6, Game.CultivatorTable.m_pieces.Count);
+            Assert.Equal(0, StartCounter.Starts);
+        }
+
         [Theory]
         [InlineData("FlowerRed_bal", "Flower Red")]
         [InlineData("pickable_Thistle2", "Pickable Thistle 2")]
