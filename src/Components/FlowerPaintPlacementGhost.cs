@@ -30,6 +30,11 @@ public sealed class FlowerPaintPlacementGhost : MonoBehaviour
     /// </summary>
     private static int _activePlacementGhostCount;
 
+    /// <summary>
+    /// Whether the ghost registered last is a remove-mode brush, on which Shift does nothing.
+    /// </summary>
+    private static bool _activePlacementGhostRemoveMode;
+
     private void Awake()
     {
         _brush = GetComponent<FlowerPaintBrush>();
@@ -204,9 +209,9 @@ public sealed class FlowerPaintPlacementGhost : MonoBehaviour
             return false;
         }
 
-        // The wheel counts as used only while Ctrl or Shift is held, matching the keys
-        // HandleBrushInput reacts to.
-        return IsCtrlHeld() || IsShiftHeld();
+        // The wheel counts as used only while Ctrl, or Shift outside remove mode, is held, matching
+        // the keys HandleBrushInput reacts to.
+        return IsCtrlHeld() || (IsShiftHeld() && !_activePlacementGhostRemoveMode);
     }
 
     private static bool IsCtrlHeld()
@@ -228,6 +233,7 @@ public sealed class FlowerPaintPlacementGhost : MonoBehaviour
 
         _registeredAsActivePlacementGhost = true;
         _activePlacementGhostCount++;
+        _activePlacementGhostRemoveMode = _brush != null && _brush.RemoveMode;
     }
 
     private void UnregisterActivePlacementGhost()
