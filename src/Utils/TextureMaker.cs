@@ -132,13 +132,13 @@ namespace FlowerPainter.Utils
             // Underscores and hyphens split words. Example: "blue_flower" gives "BF"; a one-word
             // "grass" gives "GR".
             string[] parts = source.Replace("_", " ").Replace("-", " ").Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) return "FP";
             if (parts.Length == 1)
             {
                 string p = parts[0];
                 return p.Length >= 2 ? p.Substring(0, 2).ToUpperInvariant() : p.ToUpperInvariant();
             }
-            // Only the first two words contribute; a source made only of separators leaves parts
-            // empty here.
+            // Only the first two words contribute.
             return (parts[0][0].ToString() + parts[1][0].ToString()).ToUpperInvariant();
         }
 
