@@ -250,16 +250,20 @@ namespace FlowerPainter.Components
 
             // Merges erases another client wrote since the last poll, so the rewrite below does
             // not drop them.
-            RefreshEraseDataFromZDO();
+            bool remoteChanged = RefreshEraseDataFromZDO();
 
             Vector3 delta = worldCenter - transform.position;
             // Erase circles are stored relative to the piece in XZ so they stay valid if the
             // layout regenerates.
             Vector2 localCenter = new Vector2(delta.x, delta.z);
             // An erase already fully inside a stored circle changes nothing and is reported as not
-            // applied.
+            // applied; erases merged from another client are still shown.
             if (!AddEraseCircle(localCenter, radius))
+            {
+                if (remoteChanged)
+                    RebuildVisuals();
                 return false;
+            }
 
             string eraseData = SerializeEraseCircles();
             zdo.Set("fp_erase", eraseData);
