@@ -68,7 +68,6 @@ namespace CalriVia.Tests
             StartGame();
             var prefab = ClutterSystem.instance.m_clutter[0].m_prefab;
             prefab.AddComponent<StartCounter>();
-            StartCounter.Starts = 0;
             ClutterSystem.instance.m_clutter.Add(new ClutterSystem.Clutter { m_name = "Wild grass", m_prefab = prefab, m_amount = 5 });
             Game.Frames(17);
             Assert.Equal(6, Game.CultivatorTable.m_pieces.Count);
