@@ -78,7 +78,7 @@ namespace FlowerPainter.Runtime
             GameObject visual = CreateClutterVisualTemplate(entry.Prefab, prefab.transform);
             if (visual != null)
             {
-                visual.name = "_FP_ClutterTemplate";
+                visual.name = FlowerPaintMarker.VisualTemplateName;
             }
 
             // The ghost has to be attached before the scaler and placement ghost, which may look
@@ -196,7 +196,7 @@ namespace FlowerPainter.Runtime
             }
 
             GameObject visual = UnityEngine.Object.Instantiate(sourcePrefab, parent, false);
-            visual.name = "_FP_ClutterTemplate";
+            visual.name = FlowerPaintMarker.VisualTemplateName;
             visual.transform.localPosition = Vector3.zero;
             visual.transform.localRotation = Quaternion.identity;
             visual.SetActive(false);

@@ -52,7 +52,7 @@ namespace FlowerPainter.Runtime
             EnsureRuntimeRoot();
             // Registers the marker prefab only when ZNetScene lacks it, and builds it at most once
             // per session because the result is cached.
-            if (ZNetScene.instance.GetPrefab("FlowerPainter_MarkerV2") == null)
+            if (ZNetScene.instance.GetPrefab(PrefabFactory.LegacyMarkerPrefabName) == null)
             {
                 if (_legacyMarkerPrefab == null) _legacyMarkerPrefab = PrefabFactory.CreateLegacyMarkerPrefab();
                 PrefabFactory.RegisterPrefabToZNetScene(_legacyMarkerPrefab);
@@ -91,7 +91,7 @@ namespace FlowerPainter.Runtime
                 DiscoveredClutter entry = entries[i];
                 if (entry == null || entry.Prefab == null) continue;
 
-                string pieceName = "FlowerPainter_Piece_" + entry.StableId;
+                string pieceName = PrefabFactory.PiecePrefix + entry.StableId;
                 GameObject piecePrefab;
                 // A cached prefab that Unity has destroyed compares equal to null, so it is
                 // rebuilt rather than reused.
@@ -143,7 +143,7 @@ namespace FlowerPainter.Runtime
                 if (table == null || table.m_pieces == null) continue;
                 // Matches by name prefix because the prefabs may be different objects from the
                 // ones cached in this class.
-                int removed = table.m_pieces.RemoveAll(piece => piece != null && (piece.name.StartsWith("FlowerPainter_Piece_", StringComparison.Ordinal) || piece.name == "FlowerPainter_Clear"));
+                int removed = table.m_pieces.RemoveAll(piece => piece != null && (piece.name.StartsWith(PrefabFactory.PiecePrefix, StringComparison.Ordinal) || piece.name == "FlowerPainter_Clear"));
                 if (removed > 0)
                     Debug.Log("Removed " + removed + " FlowerPainter Piece(s) from Hoe PieceTable. FlowerPainter is Cultivator-only.");
             }
@@ -196,7 +196,7 @@ namespace FlowerPainter.Runtime
                 GameObject piece = table.m_pieces[i];
                 if (piece == null) continue;
                 if (piece.name == "FlowerPainter_Clear") clearIndex = i;
-                else if (firstFlowerPainterIndex < 0 && piece.name.StartsWith("FlowerPainter_Piece_", StringComparison.Ordinal)) firstFlowerPainterIndex = i;
+                else if (firstFlowerPainterIndex < 0 && piece.name.StartsWith(PrefabFactory.PiecePrefix, StringComparison.Ordinal)) firstFlowerPainterIndex = i;
             }
             // Nothing moves when either piece is absent or the clear tool already comes first.
             // Because clearIndex is greater than firstFlowerPainterIndex here, removing it leaves
