@@ -464,7 +464,7 @@ namespace FlowerPainter.Components
                 if (entry.TerrainTilt)
                     rot = Quaternion.FromToRotation(Vector3.up, normal) * rot;
 
-                float scale = UnityEngine.Mathf.Lerp(minScale, maxScale, (float)scaleRandom.NextDouble());
+                float scale = Mathf.Lerp(minScale, maxScale, (float)scaleRandom.NextDouble());
 
                 // Erased points still count toward the target, so erasing hides plants without
                 // shifting or replacing the remaining ones.

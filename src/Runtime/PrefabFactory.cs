@@ -283,7 +283,7 @@ namespace FlowerPainter.Runtime
                     return true;
                 }
 
-                UnityEngine.Debug.LogError("FlowerPainter prefab hash/name collision: " + prefab.name);
+                Debug.LogError("FlowerPainter prefab hash/name collision: " + prefab.name);
                 return false;
             }
 
