@@ -256,7 +256,7 @@ namespace FlowerPainter.Utils
 
         private static Bounds GetCombinedBounds(Renderer[] renderers)
         {
-            bool first = false;
+            bool found = false;
             // If every renderer is null the result is this 0.1-unit box at the origin rather than
             // empty bounds.
             Bounds combined = new Bounds(Vector3.zero, Vector3.one * 0.1f);
@@ -264,7 +264,7 @@ namespace FlowerPainter.Utils
             {
                 Renderer r = renderers[i];
                 if (r == null) continue;
-                if (!first) { combined = r.bounds; first = true; }
+                if (!found) { combined = r.bounds; found = true; }
                 else combined.Encapsulate(r.bounds);
             }
             return combined;

@@ -33,7 +33,7 @@ namespace FlowerPainter.Utils
             }
 
             string tag = MakeTag(text);
-            DrawBlockLetter(tex, tag, fg);
+            DrawBlockLetters(tex, tag, fg);
 
             tex.Apply();
             return Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), size);
@@ -146,7 +146,7 @@ namespace FlowerPainter.Utils
         /// Draws two ultra-simple blocky letters with no font dependency.
         /// The uppercase set is enough for ASCII prefab labels.
         /// </summary>
-        private static void DrawBlockLetter(Texture2D tex, string tag, Color color)
+        private static void DrawBlockLetters(Texture2D tex, string tag, Color color)
         {
             // Two 15-pixel glyphs with a 14-pixel step span x 14-42 and y 16-30, inside the
             // 4-pixel border.
